@@ -216,7 +216,6 @@ public struct ZDOID
 {
     public long UserID;
     public uint ID;
-    public override string ToString() => $"{UserID}:{ID}";
 }
 
 public class ZDO

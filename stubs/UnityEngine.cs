@@ -13,10 +13,9 @@ namespace UnityEngine
 
     public class Object
     {
-        private string _name;
         internal bool m_destroyed;
 
-        public virtual string name { get => _name; set => _name = value; }
+        public virtual string name { get; set; }
 
         public static implicit operator bool(Object obj) => !(obj is null) && !obj.m_destroyed;
         public static bool operator ==(Object a, Object b)
@@ -75,7 +74,6 @@ namespace UnityEngine
         public int layer;
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public GameObject(string name)
@@ -425,7 +423,7 @@ namespace UnityEngine
 
     public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemShapeType { Cone }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmitting }
 
     public class ParticleSystem : Component
     {

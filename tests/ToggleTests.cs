@@ -14,6 +14,7 @@ public class ToggleTests
         Assert.True(Session.Zdo.GetBool("pave_enabled"));
         Assert.True(SparksOn);
         Assert.Contains("Paving Cart: <color=yellow>Paving Cart</color>\\n[<color=yellow>Use (E)</color>] Toggle paving (On)", output);
+        Assert.Contains("Paving Cart: Paving Cart", output);
         Assert.DoesNotContain("Open", output);
 
         output = Session.Type("use cart");
