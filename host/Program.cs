@@ -75,7 +75,7 @@ public static class Program
 {
     public const float FrameSeconds = 0.05f;
     private const float PullStep = 0.125f;
-    private const string Usage = "Commands: build | hover <target> | use <target> [hold] | add <item> <n> | drag <item> <n> | pull <metres> | wait <seconds> | inv | look  (targets: cart, PavingLever, LevelingLever)";
+    private const string Usage = "Commands: build | hover <target> | use <target> [hold] | add <item> <n> | drag <item> <n> | pull <metres> | turn <degrees> | wait <seconds> | inv | look  (targets: cart, PavingLever, LevelingLever)";
 
     public static GameObject Cart;
 
@@ -142,10 +142,14 @@ public static class Program
                 int steps = (int)Math.Round(float.Parse(args[1], CultureInfo.InvariantCulture) / PullStep);
                 for (int i = 0; i < steps; i++)
                 {
-                    Cart.transform.position += Vector3.forward * PullStep;
+                    Cart.transform.position += Cart.transform.rotation * Vector3.forward * PullStep;
                     MonoBehaviour.RunFrame(FrameSeconds);
                 }
                 Console.WriteLine($"Cart at {Cart.transform.position}");
+                break;
+            case "turn":
+                Cart.transform.rotation = Quaternion.Euler(0f, Cart.transform.rotation.eulerAngles.y + float.Parse(args[1], CultureInfo.InvariantCulture), 0f);
+                Console.WriteLine($"Cart heading {Cart.transform.rotation}");
                 break;
             case "wait":
                 int frames = (int)Math.Round(float.Parse(args[1], CultureInfo.InvariantCulture) / FrameSeconds);

@@ -87,7 +87,7 @@ namespace TelneTor
             
             if (!pavingEnabled)
             {
-                return "⚙️ <color=yellow>Leveling Control</color>\\n<color=grey>Inactive (enable paving first)</color>";
+                return "⚙️ <color=yellow>Leveling Control</color>\n<color=grey>Inactive (enable paving first)</color>";
             }
             
             string levelingStatus = levelingEnabled ? "ACTIVE" : "INACTIVE";
@@ -96,7 +96,7 @@ namespace TelneTor
             // routed request.
             string paintingMode = levelingEnabled ? "Level + Smooth + Paint" : "Paint Texture Only";
             
-            return $"⚙️ <color=yellow>Leveling Control</color>\\nStatus: <color={levelingColor}>{levelingStatus}</color>\\nMode: {paintingMode}\\n[<color=yellow>E</color>] {(levelingEnabled ? "Disable" : "Enable")} Leveling";
+            return $"⚙️ <color=yellow>Leveling Control</color>\nStatus: <color={levelingColor}>{levelingStatus}</color>\nMode: {paintingMode}\n[<color=yellow>E</color>] {(levelingEnabled ? "Disable" : "Enable")} Leveling";
         }
 
         public string GetHoverName()

@@ -91,7 +91,7 @@ namespace TelneTor
             string status = currentState ? "ACTIVE" : "INACTIVE";
             string color = currentState ? "green" : "red";
             
-            return $"🔧 <color=yellow>Paving Control</color>\\nStatus: <color={color}>{status}</color>\\n[<color=yellow>E</color>] Turn {(currentState ? "OFF" : "ON")}";
+            return $"🔧 <color=yellow>Paving Control</color>\nStatus: <color={color}>{status}</color>\n[<color=yellow>E</color>] Turn {(currentState ? "OFF" : "ON")}";
         }
 
         public string GetHoverName()

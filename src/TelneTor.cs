@@ -122,14 +122,14 @@ namespace TelneTor
             
             RegisterRPCs();
             
-            // The owner overwrites any stored state with StartEnabled and leveling on, so a saved
-            // toggle state is reset whenever this object initializes as owner.
+            // The owner writes StartEnabled and leveling on only where no state is stored yet, so a
+            // saved toggle state is kept.
             if (_znv.IsOwner())
             {
                 // Set the cart's toggle state
-                _znv.GetZDO().Set(ZDOKeyEnabled, StartEnabled);
+                _znv.GetZDO().Set(ZDOKeyEnabled, _znv.GetZDO().GetBool(ZDOKeyEnabled, StartEnabled));
                 // Set default leveling state
-                _znv.GetZDO().Set(ZDOKeyLevelingEnabled, true);
+                _znv.GetZDO().Set(ZDOKeyLevelingEnabled, _znv.GetZDO().GetBool(ZDOKeyLevelingEnabled, true));
             }
             
             // Non-owners take whatever the owner wrote; the defaults apply only if the key is
@@ -347,8 +347,7 @@ namespace TelneTor
 
         public string GetHoverText()
         {
-            // Doubled backslash puts a literal backslash-n in the text rather than a newline.
-            return $"<color=yellow>Paving Cart</color>\\n[<color=yellow>Use (E)</color>] Toggle paving ({(_enabled ? "On" : "Off")})";
+            return $"<color=yellow>Paving Cart</color>\n[<color=yellow>Use (E)</color>] Toggle paving ({(_enabled ? "On" : "Off")})";
         }
 
         public string GetHoverName()
@@ -449,9 +448,9 @@ namespace TelneTor
                 TelneTor.PavingOffsetY.Value, 
                 TelneTor.PavingOffsetZ.Value
             );
-            // The offset comes from config and is added in world space, not the cart's local
-            // space, so it does not turn with the cart.
-            Vector3 paintPos = pos + pavingOffset;
+            // The offset comes from config and is in the cart's local space, so it turns with the
+            // cart.
+            Vector3 paintPos = pos + transform.rotation * pavingOffset;
 
             // Always operate, but consume from cargo if stones are available
             if (HasStones(StonesPerStamp))
@@ -581,8 +580,8 @@ namespace TelneTor
         }
 
         /// <summary>
-        /// Server side: consumes stones from the server's copy of the container and falls back to
-        /// level-only if there are not enough.
+        /// Server side: stamps paved road. The owner has already spent the stones before sending
+        /// the request.
         /// </summary>
         void ApplyPave(Vector3 center, float radius)
         {
@@ -593,13 +592,6 @@ namespace TelneTor
                 return;
             }
                 
-
-            if (!TryConsumeStone(StonesPerStamp))
-            {
-                // No stones - fallback to level-only
-                ApplyLevelOnly(center, radius);
-                return;
-            }
 
             // Use shared terrain operation with paved prefab
             Server_TerrainOp(center, radius, "Paved");
@@ -682,9 +674,9 @@ namespace TelneTor
             {
                 // Set the cart's desired radius
                 TerrainOp.Settings settings = terrainOp.m_settings;
-                settings.m_level = true;
+                settings.m_level = IsLevelingEnabled();
                 settings.m_levelRadius = radius;
-                settings.m_smooth = true;
+                settings.m_smooth = IsLevelingEnabled();
                 settings.m_smoothRadius = radius;
                 // Paint radius is changed only for prefabs that paint, so a non-painting prefab
                 // does not gain paint.

@@ -262,6 +262,9 @@ namespace UnityEngine
             set => localPosition = parent == null ? value : value - parent.position;
         }
 
+        /// <summary>Own rotation; the parents' is left out.</summary>
+        public Quaternion rotation { get => localRotation; set => localRotation = value; }
+
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             var world = position;
@@ -307,6 +310,15 @@ namespace UnityEngine
         public Vector3 eulerAngles;
         public static Quaternion identity => default;
         public static Quaternion Euler(float x, float y, float z) => new Quaternion { eulerAngles = new Vector3(x, y, z) };
+
+        /// <summary>Turns the point about z, then x, then y, as Unity applies Euler angles.</summary>
+        public static Vector3 operator *(Quaternion rotation, Vector3 point)
+        {
+            Vector3 a = rotation.eulerAngles * (MathF.PI / 180f);
+            float x = point.x * MathF.Cos(a.z) - point.y * MathF.Sin(a.z), y = point.x * MathF.Sin(a.z) + point.y * MathF.Cos(a.z), z = point.z;
+            (y, z) = (y * MathF.Cos(a.x) - z * MathF.Sin(a.x), y * MathF.Sin(a.x) + z * MathF.Cos(a.x));
+            return new Vector3(x * MathF.Cos(a.y) + z * MathF.Sin(a.y), y, z * MathF.Cos(a.y) - x * MathF.Sin(a.y));
+        }
         public override string ToString() => eulerAngles.ToString();
     }
 

@@ -22,6 +22,11 @@ public class CargoTests
         string output = Session.Start("add Stone 5", "drag Wood 2", "wait 1", "inv", "look");
         Assert.Contains("Stone x5\n1 stack(s) in Paving Cart", output.Replace("\r", ""));
         Assert.Contains("On the ground: Wood x2 at (0.50, 0.00, 2.00)", output);
+
+        Session.Zdo.m_owner = ZNet.instance.m_uid + 1;
+        output = Session.Type("drag Wood 1", "wait 1", "inv", "look");
+        Assert.Contains("Wood x1\n2 stack(s) in Paving Cart", output.Replace("\r", ""));
+        Assert.DoesNotContain("Wood x1 at", output);
     }
 
     [Fact]

@@ -39,8 +39,12 @@ public class PavingTests
     [Fact]
     public void LevelingOffStampsPaintOnly()
     {
-        string output = Session.Start("use cart", "use LevelingLever", "pull 1");
+        string output = Session.Start("use cart", "use LevelingLever", "pull 1", "wait 1");
         Assert.Contains("Stamp mud_road_v2(Clone) at (0.00, -0.20, 3.00): level False r0.00 offset 0.00, smooth False r0.00, paint r1.20", output);
+
+        Program.Cart.GetComponent<PavingCartPaver>().ApplyLevelOnlyGlobal(new Vector3(0f, 0f, 10f), 1f);
+        Assert.Equal(2, StampObjects("mud_road_v2").Length);
+        Assert.All(StampObjects("mud_road_v2"), op => Assert.False(op.m_settings.m_level || op.m_settings.m_smooth));
     }
 
     [Fact]
@@ -58,6 +62,9 @@ public class PavingTests
             string output = Session.Start("use cart", "pull 1");
             Assert.Contains("Stamp mud_road_v2(Clone) at (1.00, -0.20, 1.00): level True r2.00 offset 0.50, smooth True r3.00, paint r5.00", output);
             Assert.Contains("PaintRadius = 5", File.ReadAllText(Session.ConfigPath));
+
+            output = Session.Type("turn 90", "pull 1");
+            Assert.Contains("Stamp mud_road_v2(Clone) at (-1.00, -0.20, 2.00)", output);
         }
         finally
         {
@@ -66,19 +73,13 @@ public class PavingTests
     }
 
     [Fact]
-    public void ServerEntryPointsSpendStoneAndStamp()
+    public void ServerEntryPointStampsWithoutSpendingStoneTheOwnerPaid()
     {
         Session.Start("add Stone 1", "wait 1.1");
-        var paver = Program.Cart.GetComponent<PavingCartPaver>();
-
-        paver.ApplyPaveGlobal(new Vector3(0f, 0f, 10f), 1.5f);
+        Program.Cart.GetComponent<PavingCartPaver>().ApplyPaveGlobal(new Vector3(0f, 0f, 10f), 1.5f);
         var paved = Assert.Single(StampObjects("paved_road_v2"));
         Assert.Equal(1.5f, paved.m_settings.m_levelRadius);
-        Assert.Contains("0 stack(s)", Session.Type("inv"));
-
-        Session.Type("wait 1.1");
-        paver.ApplyPaveGlobal(new Vector3(0f, 0f, 13f), 1.5f);
-        Assert.Single(StampObjects("mud_road_v2"));
+        Assert.Contains("Stone x1", Session.Type("inv"));
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public class ToggleTests
         Assert.Contains("[Center] Paving Enabled", output);
         Assert.True(Session.Zdo.GetBool("pave_enabled"));
         Assert.True(SparksOn);
-        Assert.Contains("Paving Cart: <color=yellow>Paving Cart</color>\\n[<color=yellow>Use (E)</color>] Toggle paving (On)", output);
+        Assert.Contains("Paving Cart: <color=yellow>Paving Cart</color>\n[<color=yellow>Use (E)</color>] Toggle paving (On)", output);
         Assert.Contains("Paving Cart: Paving Cart", output);
         Assert.DoesNotContain("Open", output);
 
@@ -26,11 +26,11 @@ public class ToggleTests
     [Fact]
     public void PavingLeverTogglesPavingAndFollowsTheCartBody()
     {
-        Assert.Contains("Status: <color=red>INACTIVE</color>\\n[<color=yellow>E</color>] Turn ON", Session.Start("hover PavingLever"));
+        Assert.Contains("Status: <color=red>INACTIVE</color>\n[<color=yellow>E</color>] Turn ON", Session.Start("hover PavingLever"));
 
         string output = Session.Type("use PavingLever", "hover PavingLever");
         Assert.Contains("Paving activated", output);
-        Assert.Contains("ACTIVE</color>\\n[<color=yellow>E</color>] Turn OFF", output);
+        Assert.Contains("ACTIVE</color>\n[<color=yellow>E</color>] Turn OFF", output);
         Assert.True(Session.Zdo.GetBool("pave_enabled"));
         Assert.Equal(-45f, LeverAngle("PavingLever"));
 
