@@ -30,14 +30,14 @@ public class StoneOnlyContainer : MonoBehaviour
     {
         if (!TargetContainer) return;
 
-        // Only the peer that owns the container removes and drops, so the item drops once
-        var znv = TargetContainer.GetComponentInParent<ZNetView>();
-        if (znv && !znv.IsOwner()) return;
-
         // Check on an interval to avoid overhead
         _scanTimer += Time.deltaTime;
         if (_scanTimer < 0.75f) return;
         _scanTimer = 0f;
+
+        // Only the peer that owns the container removes and drops, so the item drops once
+        var znv = TargetContainer.GetComponentInParent<ZNetView>();
+        if (znv && !znv.IsOwner()) return;
 
         var inv = TargetContainer.GetInventory();
         if (inv == null) return;

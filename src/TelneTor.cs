@@ -674,9 +674,10 @@ namespace TelneTor
             {
                 // Set the cart's desired radius
                 TerrainOp.Settings settings = terrainOp.m_settings;
-                settings.m_level = IsLevelingEnabled();
+                bool levelingEnabled = IsLevelingEnabled();
+                settings.m_level = levelingEnabled;
                 settings.m_levelRadius = radius;
-                settings.m_smooth = IsLevelingEnabled();
+                settings.m_smooth = levelingEnabled;
                 settings.m_smoothRadius = radius;
                 // Paint radius is changed only for prefabs that paint, so a non-painting prefab
                 // does not gain paint.
