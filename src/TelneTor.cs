@@ -1,753 +1,540 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
-using Jotunn.Extensions;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using UnityEngine;
+using HarmonyLib;
+using System.Diagnostics;
 
 namespace TelneTor
 {
-    // Paving behaviour of the paving cart
-    public class PavingCartPaver : MonoBehaviour, Interactable, Hoverable
+[BepInPlugin(PluginGUID, PluginName, PluginVersion)]
+[BepInDependency(Jotunn.Main.ModGuid)]
+[NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
+public class TelneTor : BaseUnityPlugin {
+    public const string PluginGUID = "com.evnerio.pavers";
+    public const string PluginName = "Evnerio's Affordable Pavers";
+    public const string PluginVersion = "1.2.0";
+
+    // The name of our cloned paving cart
+    private const string PavingCartPrefabName = "PavingCart";
+
+    // The vanilla cart prefab we derive from
+    private const string VanillaCartPrefab = "Cart";
+
+    // The exact prefab short-name for stone
+    private const string StoneItemName = "Stone";
+
+    private Harmony _harmony;
+    private static TelneTor _instance;
+
+    public static ConfigEntry<float> PavingOffsetX;
+    public static ConfigEntry<float> PavingOffsetY;
+    public static ConfigEntry<float> PavingOffsetZ;
+    public static ConfigEntry<float> PavingLevelOffset;
+    public static ConfigEntry<float> PavingLevelRadius;
+    public static ConfigEntry<float> PavingSmoothRadius;
+    public static ConfigEntry<float> PavingPaintRadius;
+
+    [System.Diagnostics.Conditional("DEBUG")]
+    private static void DebugLog(string message)
     {
-        /// <summary>
-        /// Initial paving state, used only when the ZDO has no stored value; the owner also writes
-        /// it into the ZDO once networking is ready.
-        /// </summary>
-        public bool StartEnabled;
+        Jotunn.Logger.LogInfo($"[TelneTor-Debug] {message}");
+    }
 
-        /// <summary>
-        /// Distance in meters the cart must travel since the last stamp before it stamps again.
-        /// With 1.0, a cart moving 5 m/s stamps about five times per second, though the server
-        /// cooldown lets far fewer of these through.
-        /// </summary>
-        public float CheckEveryMeters = 1.0f;
-        public float PaveRadius       = 1.2f;
-        /// <summary>
-        /// Stones needed for one paved stamp. With 1, a stack of 50 stones gives 50 paved stamps
-        /// before the cart falls back to level-only.
-        /// </summary>
-        public int   StonesPerStamp   = 1;
-        public string StoneItemName   = "Stone";
-        /// <summary>
-        /// The grass-clearing radius is the pave radius times this. With the defaults it is 1.2 *
-        /// 1.05 = 1.26 m, slightly wider so clutter does not poke through the road edge.
-        /// </summary>
-        public float ClutterClearScale = 1.05f;
-        
-        /// <summary>
-        /// Vector3.zero here means no operation yet, so the distance check is skipped for the first
-        /// stamp.
-        /// </summary>
-        private Vector3 lastOperationPosition = Vector3.zero;
+    private void Awake()
+    {
+        _instance = this;
 
-        private ZNetView _znv; 
-        private float lastOperationTime = 0f;
-        /// <summary>
-        /// Seconds that must pass between two server terrain operations, whatever the distance.
-        /// </summary>
-        private const float OPERATION_COOLDOWN = 1.0f; // Prevent rapid operations
-        /// <summary>
-        /// Meters between two server terrain operations. This exceeds CheckEveryMeters, so at the
-        /// defaults roughly every second stamp request is dropped on distance alone.
-        /// </summary>
-        private const float MIN_DISTANCE = 2.0f; // Minimum distance between operations
-        private Container _container;
-        private PavingCartSmoke _smoke;
-        private Vector3 _lastStampPos;
-        private bool _enabled = false;
-        private bool _levelingEnabled; // Separate toggle for leveling behavior
-        private bool _serverInitialized = false;
-        private bool _rpcsRegistered = false;
+        // Bind configuration with detailed descriptions
+        PavingLevelRadius = Config.Bind("Paving", "LevelRadius", 1.2f,
+            new ConfigDescription("Radius for terrain leveling (when leveling is enabled)",
+            new AcceptableValueRange<float>(0.5f, 5f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 7 }));
 
-        private const string ZDOKeyEnabled = "pave_enabled";
-        private const string ZDOKeyLevelingEnabled = "level_enabled";
+        PavingSmoothRadius = Config.Bind("Paving", "SmoothRadius", 1.2f,
+            new ConfigDescription("Radius for terrain smoothing (when leveling is enabled)",
+            new AcceptableValueRange<float>(0.5f, 5f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 6 }));
 
-        private Vagon _vagon;
+        PavingPaintRadius = Config.Bind("Paving", "PaintRadius", 1.2f,
+            new ConfigDescription("Radius for texture painting",
+            new AcceptableValueRange<float>(0.5f, 5f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 5 }));
 
-        /// <summary>
-        /// Calls to this method are removed from non-DEBUG builds, arguments included.
-        /// </summary>
-        [System.Diagnostics.Conditional("DEBUG")]
-        private static void DebugLog(string message)
+        PavingOffsetX = Config.Bind("Paving", "OffsetX", 0.0f,
+            new ConfigDescription("X-axis offset for paving position (left/right from cart center)",
+            new AcceptableValueRange<float>(-2f, 2f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 4 }));
+
+        PavingOffsetY = Config.Bind("Paving", "OffsetY", -0.2f,
+            new ConfigDescription("Y-axis offset for paving position (vertical from cart center)",
+            new AcceptableValueRange<float>(-2f, 2f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 3 }));
+
+        PavingOffsetZ = Config.Bind("Paving", "OffsetZ", 0.0f,
+            new ConfigDescription("Z-axis offset for paving position (forward/backward from cart center)",
+            new AcceptableValueRange<float>(-2f, 2f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 2 }));
+
+        PavingLevelOffset = Config.Bind("Paving", "LevelOffset", 0.0f,
+            new ConfigDescription("Vertical offset for terrain leveling target height. Positive = raise terrain above stamp, Negative = lower below stamp. Use this to prevent 'digging in' on slopes.",
+            new AcceptableValueRange<float>(-1.0f, 1.0f),
+            new ConfigurationManagerAttributes { IsAdminOnly = true, Order = 1 }));
+
+        _harmony = new Harmony(PluginGUID);
+        _harmony.PatchAll();
+
+        // Inject the Evnerio's Paver Unity component
+        PavingCartRunner.Ensure();
+
+        PrefabManager.OnVanillaPrefabsAvailable += OnVanillaReady;
+
+        RegisterServerRPCs();
+
+        Logger.LogInfo("Evnerio's Affordable Pavers has landed");
+    }
+
+    private void OnDestroy()
+    {
+        PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaReady;
+        _harmony?.UnpatchSelf();
+    }
+
+    private void RegisterServerRPCs()
+    {
+        // Wait for the Jotunn/Vanilla prefabs/network setup to ensure ZRoutedRpc exists
+        PrefabManager.OnPrefabsRegistered += () =>
         {
-            Jotunn.Logger.LogInfo("[PavingCart-Debug] " + message);
-        }
-
-        /// <summary>
-        /// Only caches components. ZNet and the ZDO may not exist yet at this point, so network
-        /// setup waits in the coroutine.
-        /// </summary>
-        void Awake()
-        {
-            _znv      = GetComponent<ZNetView>();
-            _container= GetComponentInChildren<Container>(); // Stone container
-            _smoke    = GetComponent<PavingCartSmoke>();
-            
-
-            // RPC registration and ZDO reads need a valid ZNetView, which can appear frames after
-            // Awake.
-            StartCoroutine(DelayedInitialization());
-        }
-        
-        void Start()
-        {
-            ApplyCartTint();
-        }
-        
-        /// <summary>
-        /// Waits for ZNet, then polls until the ZNetView is valid, then registers RPCs and reads
-        /// the toggle states. A view that never becomes valid leaves this coroutine running every
-        /// frame.
-        /// </summary>
-        private IEnumerator DelayedInitialization()
-        {
-            while (ZNet.instance == null)
+            if (ZRoutedRpc.instance != null)
             {
-                yield return null;
+                ZRoutedRpc.instance.Register<ZDOID, Vector3, float, bool>(
+                    "PavingCart_DoPave",
+                    _instance.GlobalRPC_DoPave);
+
+                ZRoutedRpc.instance.Register<ZDOID, Vector3, float, bool>(
+                    "PavingCart_DoLevelOnly",
+                    _instance.GlobalRPC_DoLevelOnly);
+
+                ZRoutedRpc.instance.Register<Vector3, float, string, bool>(
+                    "PavingCart_ExecuteTerrainOp",
+                    _instance.RPC_ExecuteTerrainOp);
             }
-                
-            while (_znv == null || !_znv.IsValid())
-            {
-                _znv = GetComponent<ZNetView>();
-                yield return null;
-            }
-            
-            RegisterRPCs();
-            
-            // The owner writes StartEnabled and leveling on only where no state is stored yet, so a
-            // saved toggle state is kept.
-            if (_znv.IsOwner())
-            {
-                // Set the cart's toggle state
-                _znv.GetZDO().Set(ZDOKeyEnabled, _znv.GetZDO().GetBool(ZDOKeyEnabled, StartEnabled));
-                // Set default leveling state
-                _znv.GetZDO().Set(ZDOKeyLevelingEnabled, _znv.GetZDO().GetBool(ZDOKeyLevelingEnabled, true));
-            }
-            
-            // Non-owners take whatever the owner wrote; the defaults apply only if the key is
-            // still missing.
-            _enabled = _znv.GetZDO().GetBool(ZDOKeyEnabled, StartEnabled);
-            _levelingEnabled = _znv.GetZDO().GetBool(ZDOKeyLevelingEnabled, true);
-            UpdateVisuals();
-        }
-        
-        /// <summary>
-        /// Tints every mesh renderer except core and lever visuals. Any exception is logged and
-        /// swallowed, so a bad material never stops Start.
-        /// </summary>
-        private void ApplyCartTint()
-        {
-            try
-            {
-                var renderers = GetComponentsInChildren<MeshRenderer>();
-                // Components above 1 make this an HDR-style brightening multiplier, not a plain
-                // color.
-                var tint = new Color(1.9f, 1.8f, 1.95f, 1f); // Bright silver tint
+        };
+    }
 
-                int skippedCount = 0;
-                int appliedCount = 0;
-                foreach (var renderer in renderers)
+    /// <summary>
+    /// Server-only RPC: broadcast to all clients online.
+    /// Ignores the cartZDOID and commands all players to render the physical ground textures.
+    /// </summary>
+    void GlobalRPC_DoPave(long sender, ZDOID cartZDOID, Vector3 pos, float radius, bool levelingEnabled)
+    {
+        if (!ZNet.instance.IsServer())
+            return;
+
+        // Force the synchronized terrain render command on all clients
+        ZRoutedRpc.instance.InvokeRoutedRPC(
+            0L,
+            "PavingCart_ExecuteTerrainOp",
+            pos,
+            radius,
+            "Paved",
+            levelingEnabled);
+    }
+
+    /// <summary>
+    /// Server-only RPC: broadcast to all clients online for level operation.
+    /// Same as GlobalRPC_DoPave but with Dirt material instead of Paved.
+    /// </summary>
+    void GlobalRPC_DoLevelOnly(long sender, ZDOID cartZDOID, Vector3 pos, float radius, bool levelingEnabled)
+    {
+        if (!ZNet.instance.IsServer())
+            return;
+
+        // Force the synchronized terrain render command on all clients
+        ZRoutedRpc.instance.InvokeRoutedRPC(
+            0L,
+            "PavingCart_ExecuteTerrainOp",
+            pos,
+            radius,
+            "Dirt",
+            levelingEnabled);
+    }
+
+    /// <summary>
+    /// Client-only: Receive the command from the Server and invoke the physical land modification.
+    /// </summary>
+    void RPC_ExecuteTerrainOp(long sender, Vector3 pos, float radius, string paintName, bool levelingEnabled)
+    {
+        CreateTerrainPieceLocal(pos, radius, paintName, levelingEnabled);
+    }
+
+    /// <summary>
+    /// Instantiates a terrain paint stamp locally and applies the configured settings.
+    /// </summary>
+    void CreateTerrainPieceLocal(Vector3 center, float radius, string paintName, bool levelingEnabled)
+    {
+        string prefabName = paintName.ToLower() switch
+        {
+            "dirt" => "mud_road_v2",
+            "path" => "path_v2",
+            _ => "paved_road_v2"
+        };
+
+        GameObject prefab = PrefabManager.Instance.GetPrefab(prefabName);
+        if (prefab == null)
+        {
+            Logger.LogError($"[CLIENT-TERRAIN] Could not find prefab: {prefabName}");
+            return;
+        }
+
+        // Instantiate the terrain paint stamp
+        GameObject terrainObj = UnityEngine.Object.Instantiate(prefab, center, Quaternion.identity);
+        if (terrainObj == null)
+        {
+            Logger.LogError($"[CLIENT-TERRAIN] Failed to instantiate terrain piece: {prefabName}");
+            return;
+        }
+
+        // Apply standard settings
+        var terrainComponent = terrainObj.GetComponent<TerrainOp>();
+        if (terrainComponent != null)
+        {
+            var settings = terrainComponent.m_settings;
+
+            if (levelingEnabled)
+            {
+                settings.m_level = true;
+                settings.m_levelRadius = PavingLevelRadius.Value;
+                settings.m_levelOffset = PavingLevelOffset.Value;
+                settings.m_smooth = true;
+                settings.m_smoothRadius = PavingSmoothRadius.Value;
+            }
+            else
+            {
+                settings.m_level = false;
+                settings.m_smooth = false;
+            }
+            settings.m_paintRadius = PavingPaintRadius.Value;
+
+            // Directly apply onto the client-present terrain framework
+            terrainComponent.OnPlaced();
+        }
+        else
+        {
+            Logger.LogWarning($"[CLIENT-TERRAIN] No TerrainOp component found on {prefabName}");
+        }
+
+        // Remove decorations (grass/stones/frills) matching server behavior for crisp terrain joint transitions
+        ClutterSystem.instance?.ResetGrass(center, radius * 1.5f);
+    }
+
+    private void OnVanillaReady()
+    {
+        // PrefabManager may fire multiple times, only do this once
+        PrefabManager.OnVanillaPrefabsAvailable -= OnVanillaReady;
+
+        try
+        {
+            // Create our new cart piece
+            CreatePavingCart();
+            Logger.LogInfo("Paving Cart content registered.");
+        }
+        catch (Exception e)
+        {
+            Logger.LogError($"Failed to register paving cart content: {e}");
+        }
+    }
+
+    /// <summary>
+    /// Create a cloned cart piece with our paving component.
+    /// </summary>
+    private void CreatePavingCart()
+    {
+        // Get localization reference
+        var localization = LocalizationManager.Instance.GetLocalization();
+
+        // Ensure our custom pieces have localized names
+        string language = "English";
+        localization.AddTranslation(
+            ref language,
+            new Dictionary<string, string>
+            {
+                    { "$piece_pavingcart_name", "Paving Cart" },
+                    { "$piece_pavingcart_desc", "Load with stone, pull to lay paved path." }
+            }
+        );
+
+        // Use Jotunn to get the vanilla Cart prefab
+        Logger.LogInfo($"Attempting to find vanilla cart prefab: {VanillaCartPrefab}");
+
+        var cartPrefab = PrefabManager.Instance.GetPrefab(VanillaCartPrefab);
+        if (!cartPrefab)
+        {
+            Logger.LogError("Vanilla Cart prefab not found");
+            return;
+        }
+
+        // Clone it with the new name
+        Logger.LogInfo($"Creating cloned prefab: {PavingCartPrefabName}");
+        var cartClone = PrefabManager.Instance.CreateClonedPrefab(PavingCartPrefabName, cartPrefab);
+        if (!cartClone)
+        {
+            Logger.LogError("Failed to clone cart prefab");
+            return;
+        }
+
+        // Set up localized name and description.
+        var pieceComp = cartClone.GetComponent<Piece>();
+        if (pieceComp)
+        {
+            pieceComp.m_name = "$piece_pavingcart_name";
+            pieceComp.m_description = "$piece_pavingcart_desc";
+        }
+
+        // Add our component (only if not already present - safe for network spawns)
+        if (!cartClone.GetComponent<PavingCartPaver>())
+        {
+            cartClone.AddComponent<PavingCartPaver>();
+            Logger.LogInfo("=== PAVING CART PAVER COMPONENT ADDED ====");
+        }
+        // Add smoke child
+        if (!cartClone.GetComponent<PavingCartSmoke>())
+        { cartClone.AddComponent<PavingCartSmoke>(); }
+
+        // Create control switch for PavingCart
+        CreatePavingLever(cartClone);
+        // Create control switch for Leveling
+        CreateLevelingLever(cartClone);
+
+        // Add SurtlingCore visual to the paving cart
+        CreateSurtlingCoreVisual(cartClone);
+
+        // Restrict this cart's container to accept only stone
+        var cont = cartClone.GetComponentInChildren<Container>();
+        if (cont)
+        {
+            cont.m_name = "Paving Cart";
+
+            var killswitch = cartClone.GetComponent<StoneOnlyContainer>();
+            if (!killswitch)
+            {
+                killswitch = cartClone.AddComponent<StoneOnlyContainer>();
+                killswitch.StoneItemName = StoneItemName; // <-- exact prefab short-name (m_name)
+                killswitch.TargetContainer = cont;        // device not required, killswitch works solo
+            }
+        }
+
+        Logger.LogDebug("Paving Cart prefab created, registering as buildable piece");
+
+        // Add the cart as a buildable piece using PieceManager
+        // First create a PieceConfig for the new piece
+        var pieceConfig = new PieceConfig
+        {
+            Name = "$piece_pavingcart_name",
+            Description = "$piece_pavingcart_desc",
+            PieceTable = "Hammer",
+            Category = "Misc"
+        };
+        pieceConfig.AddRequirement("SurtlingCore", 2, true);
+        pieceConfig.AddRequirement("ElderBark", 20, true);  // higher than vanilla frame, simpler than fancy wood
+        pieceConfig.AddRequirement("BronzeNails", 10, true);  // heavier than default cart
+        pieceConfig.AddRequirement("Iron", 2, true);  // support metal/pivot for cart
+        pieceConfig.AddRequirement(StoneItemName, 8, true);   // 8x Stone as build cost
+
+        // Register our cart as a buildable piece
+        PieceManager.Instance.AddPiece(new CustomPiece(cartClone, true, pieceConfig));
+
+        Logger.LogDebug("Paving Cart piece and recipe registered");
+    }
+
+    private void CreatePavingLever(GameObject cartClone)
+    {
+        var lever = new GameObject("PavingLever");
+        lever.transform.SetParent(cartClone.transform, false);
+
+        // Position the lever on the right side of the cart
+        lever.transform.localPosition = new Vector3(0.7f, 0.8f, 0f);
+        lever.transform.localRotation = Quaternion.identity;
+        lever.transform.localScale = Vector3.one;
+
+        // Layer must match the cart for proper player collision reaction.
+        lever.layer = cartClone.layer;
+
+        // Collider enables the hoverable text click (parent must have a Collider if child lacks one).
+        var col = lever.AddComponent<SphereCollider>();
+        col.radius = 0.5f;
+        col.isTrigger = false;
+
+        lever.AddComponent<PavingCartLever>();
+
+        Logger.LogInfo($"Created paving control lever at position {lever.transform.position}, layer {lever.layer}");
+    }
+
+    /// <summary>
+    /// Creates the Leveling Control Lever attached to the cart, positioned on the left side.
+    /// </summary>
+    private void CreateLevelingLever(GameObject cartClone)
+    {
+        var lever = new GameObject("LevelingLever");
+        lever.transform.SetParent(cartClone.transform, false);
+
+        // Mirror the paving lever on the left side of the cart
+        lever.transform.localPosition = new Vector3(-0.7f, 0.8f, 0f);
+        lever.transform.localRotation = Quaternion.identity;
+        lever.transform.localScale = Vector3.one;
+
+        // Layer matches the cart for proper player collision and raycast interactions
+        lever.layer = cartClone.layer;
+
+        // Colliders enable raycasting for the player's "[E] Use" hover text
+        var col = lever.AddComponent<SphereCollider>();
+        col.radius = 0.5f;
+        col.isTrigger = false;
+
+        lever.AddComponent<LevelingLever>();
+
+        Logger.LogInfo($"Created leveling control lever at position {lever.transform.position}, layer {lever.layer}");
+    }
+
+    /// <summary>
+    /// Creates a visual representation of the SurtlingCore floating above the paving cart.
+    /// </summary>
+    // Purely decorative except the paid SurtlingCore requirement above.
+    private void CreateSurtlingCoreVisual(GameObject cartClone)
+    {
+        try
+        {
+            // Get the SurtlingCore prefab
+            GameObject coreExtractPrefab = PrefabManager.Instance.GetPrefab("SurtlingCore");
+            if (coreExtractPrefab == null)
+            {
+                Logger.LogWarning("SurtlingCore prefab not found - skipping visual");
+                return;
+            }
+
+            // Create a child object for the visual
+            var coreVisual = new GameObject("SurtlingCoreVisual");
+            coreVisual.transform.SetParent(cartClone.transform, false);
+
+            // Position it above the right side of the cart
+            coreVisual.transform.localPosition = new Vector3(0.7f, 0.6f, 0f);
+
+            // Adjust scale to make it visible but not too large
+            coreVisual.transform.localScale = new Vector3(0.8f, 0.8f, 0.8f);
+
+            // For items, we need to find the model which is in a specific child
+            Transform modelTransform = null;
+            if (coreExtractPrefab.GetComponent<ItemDrop>() != null)
+            {
+                // Look for the model in the hierarchy
+                foreach (Transform child in coreExtractPrefab.transform)
                 {
-                    // Skip only core visual components, not the main cart body
-                    var current = renderer.transform;
-                    bool shouldSkip = false;
-                    
-                    // Walks up to the cart root, so a renderer nested anywhere under a skipped
-                    // name is skipped too.
-                    while (current != null && current != transform)
+                    if (child.name.ToLower().Contains("attach") ||
+                        child.GetComponentInChildren<MeshRenderer>() != null ||
+                        child.GetComponentInChildren<ParticleSystem>() != null)
                     {
-                        if (current.name == "SurtlingCoreVisual" ||
-                            current.name == "CoreVisual")
-                        {
-                            shouldSkip = true;
-                            break;
-                        }
-                        else if (current.name == "PavingLever" ||
-                                 current.name == "LeverVisual" ||
-                                 current.name == "FallbackLeverVisual")
-                        {
-                            // Skip lever components so they keep their original colors
-                            shouldSkip = true;
-                            break;
-                        }
-                        current = current.parent;
-                    }
-                    
-                    if (shouldSkip)
-                    {
-                        skippedCount++;
-                        continue;
-                    }
-                    
-                    // Reading renderer.materials gives per-renderer instances, so the tint does
-                    // not change the shared materials of other carts.
-                    var materials = renderer.materials;
-                    bool applied = false;
-                    for (int i = 0; i < materials.Length; i++)
-                    {
-                        var material = materials[i];
-                        
-                        if (material.HasProperty("_Color"))
-                        {
-                            material.color = tint;
-                            applied = true;
-                        }
-                        if (material.HasProperty("_MainColor"))
-                        {
-                            material.SetColor("_MainColor", tint);
-                            applied = true;
-                        }
-                        if (material.HasProperty("_TintColor"))
-                        {
-                            material.SetColor("_TintColor", tint);
-                            applied = true;
-                        }
-                        
-                        // Add metallic/reflective properties if supported
-                        if (material.HasProperty("_Metallic"))
-                        {
-                            material.SetFloat("_Metallic", 0.2f);
-                            applied = true;
-                        }
-                        if (material.HasProperty("_Smoothness"))
-                        {
-                            material.SetFloat("_Smoothness", 0.3f);
-                            applied = true;
-                        }
-                        else if (material.HasProperty("_Glossiness"))
-                        {
-                            material.SetFloat("_Glossiness", 0.3f);
-                            applied = true;
-                        }
-                    }
-                    
-                    if (applied)
-                    {
-                        // Assigns the array back so the changes land on the renderer; renderers
-                        // with no matching property are left untouched.
-                        renderer.materials = materials;
-                        appliedCount++;
+                        modelTransform = child;
+                        break;
                     }
                 }
-                
-                Jotunn.Logger.LogInfo($"PavingCart: Applied bright silver tint to {appliedCount} renderers, skipped {skippedCount} components");
-            }
-            catch (Exception ex)
-            {
-                Jotunn.Logger.LogError($"PavingCart: Error applying tint: {ex.Message}");
-            }
-        }
-        
-        private void RegisterRPCs()
-        {
-            if (_znv == null || !_znv.IsValid())
-            {
-                return;
-            }
-            
-            // Registering the same RPC name twice on a ZNetView is avoided; the coroutine and any
-            // later call share this guard.
-            if (_rpcsRegistered)
-            {
-                return;
-            }
-            
-            var zdoid = _znv.GetZDO().m_uid;
-            
-            _znv.Register<bool>("RPC_PavingCart_SetEnabled", RPC_SetEnabled);
-            _znv.Register<bool>("RPC_PavingCart_SetLevelingEnabled", RPC_SetLevelingEnabled);
-            
-            _rpcsRegistered = true;
-        }
-        
-        /// <summary>
-        /// Runs on every peer, so all of them update their smoke. Only the owner persists the value
-        /// to the ZDO.
-        /// </summary>
-        private void RPC_SetEnabled(long sender, bool on)
-        {
-            _enabled = on;
-            if (_znv.IsOwner())
-            {
-                _znv.GetZDO().Set(ZDOKeyEnabled, on);
-            }
-            UpdateVisuals();
-        }
 
-        
-        /// <summary>
-        /// Unlike SetEnabled, this does not refresh visuals, because smoke follows only the paving
-        /// toggle.
-        /// </summary>
-        private void RPC_SetLevelingEnabled(long sender, bool on)
-        {
-            _levelingEnabled = on;
-            if (_znv.IsOwner())
-            {
-                _znv.GetZDO().Set(ZDOKeyLevelingEnabled, on);
-            }
-        }
-        
-        /// <summary>
-        /// Reads the ZDO rather than the cached field, so it reflects the owner's value even before
-        /// the RPC arrives here.
-        /// </summary>
-        public bool IsLevelingEnabled()
-        {
-            if (_znv == null || !_znv.IsValid())
-            {
-                return true; // Default to leveling enabled
-            }
-            return _znv.GetZDO().GetBool(ZDOKeyLevelingEnabled, true);
-        }
-        
-        /// <summary>
-        /// Entry points for the routed PavingCart_DoPave and DoLevelOnly handlers; on a client they
-        /// do nothing.
-        /// </summary>
-        public void ApplyPaveGlobal(Vector3 pos, float radius)
-        {
-            if (!ZNet.instance.IsServer())
-            {
-                return;
-            }
-            ApplyPave(pos, radius);
-        }
-        
-        public void ApplyLevelOnlyGlobal(Vector3 pos, float radius)
-        {
-            if (!ZNet.instance.IsServer())
-            {
-                return;
-            }
-            ApplyLevelOnly(pos, radius);
-        }
-        
-        void OnEnable()
-        {
-        }
-        
-        private void InitializeServerSide()
-        {
-            _serverInitialized = true;
-        }
-        
-        private void UpdateVisuals()
-        {
-            _smoke?.SetActive(_enabled);
-        }
-
-        public string GetHoverText()
-        {
-            return $"<color=yellow>Paving Cart</color>\n[<color=yellow>Use (E)</color>] Toggle paving ({(_enabled ? "On" : "Off")})";
-        }
-
-        public string GetHoverName()
-        {
-            return "Paving Cart";
-        }
-
-        /// <summary>
-        /// Uses the Vagon hover offset so the text sits where the vanilla cart's would. The lookup
-        /// repeats each call until a Vagon is found.
-        /// </summary>
-        public float GetHoverOffset()
-        {
-            if (_vagon == null)
-                _vagon = GetComponentInChildren<Vagon>();
-                
-            if (_vagon == null)
-                return 0f;
-                
-            return _vagon.m_hoverOffset;
-        }
-
-        /// <summary>
-        /// Toggles from the ZDO value, not the local field, so two players see the same current
-        /// state. The change goes to everybody through the RPC.
-        /// </summary>
-        public bool Interact(Humanoid user, bool hold, bool alt)
-        {
-            if (_znv == null || !_znv.IsValid())
-            {
-                return false;
-            }
-            
-            if (hold)
-            {
-                return false;
-            }
-            
-            
-            bool currentState = _znv.GetZDO().GetBool(ZDOKeyEnabled, StartEnabled);
-            bool newState = !currentState;
-            
-            _znv.InvokeRPC(ZNetView.Everybody, "RPC_PavingCart_SetEnabled", newState);
-            
-            user.Message(MessageHud.MessageType.Center, newState ? "Paving Enabled" : "Paving Disabled");
-            return true;
-        }
-
-        public bool UseItem(Humanoid user, ItemDrop.ItemData item)
-        {
-            return false;
-        }
-
-        void Update()
-        {
-            if (_znv == null || !_znv.IsValid())
-            {
-                return;
-            }
-
-            // Lazy-initialize if server-side isn't ready when Awake() ran
-            if (ZNet.instance != null && ZNet.instance.IsServer() && !_serverInitialized)
-            {
-                InitializeServerSide();
-            }
-            
-            // Only the owner, normally the peer simulating the cart, decides when to stamp, so
-            // stamps are not duplicated across peers.
-            if (!_znv.IsOwner())
-            {
-                return;
-            }
-
-            Vector3 pos = transform.position;
-
-            if (!_enabled)
-            {
-                // While disabled, the reference follows the cart, so switching on never triggers
-                // an instant stamp for distance travelled while off.
-                _lastStampPos = pos;
-                return;
-            }
-            
-            // Initialize _lastStampPos on first enabled update
-            if (_lastStampPos == Vector3.zero)
-            {
-                _lastStampPos = pos;
-            }
-
-            if (Vector3.Distance(pos, _lastStampPos) < CheckEveryMeters)
-            {
-                return;
-            }
-
-            // Back up so the front wheels paint what we stand on
-            Vector3 pavingOffset = new Vector3(
-                TelneTor.PavingOffsetX.Value, 
-                TelneTor.PavingOffsetY.Value, 
-                TelneTor.PavingOffsetZ.Value
-            );
-            // The offset comes from config and is in the cart's local space, so it turns with the
-            // cart.
-            Vector3 paintPos = pos + transform.rotation * pavingOffset;
-
-            // Always operate, but consume from cargo if stones are available
-            if (HasStones(StonesPerStamp))
-            {
-                if (TryConsumeStone(StonesPerStamp))
+                if (modelTransform == null)
                 {
-                    RPC_Pave(paintPos, PaveRadius);
+                    // As a fallback, check children
+                    if (coreExtractPrefab.transform.childCount > 0)
+                    {
+                        // Just use the first child as a fallback
+                        modelTransform = coreExtractPrefab.transform.GetChild(0);
+                    }
+                }
+
+                if (modelTransform != null)
+                {
+                    // Instantiate the core visual from the found model transform
+                    GameObject modelClone = UnityEngine.Object.Instantiate(modelTransform.gameObject, coreVisual.transform);
+                    modelClone.transform.localPosition = Vector3.zero;
+                    // Reset local rotation; don't scale it here, as we already scaled the parent coreVisual
+                    modelClone.transform.localRotation = Quaternion.identity;
+                    modelClone.name = "CoreVisual";
+
+                    // Remove any collider components to prevent collision issues
+                    foreach (var collider in modelClone.GetComponentsInChildren<Collider>())
+                    {
+                        UnityEngine.Object.DestroyImmediate(collider);
+                    }
+
+                    // Make sure any particle systems are playing
+                    foreach (var particles in modelClone.GetComponentsInChildren<ParticleSystem>())
+                    {
+                        particles.Play();
+                    }
+
+                    Logger.LogInfo("Successfully added SurtlingCore visual to paving cart");
                 }
                 else
                 {
-                    RPC_LevelOnly(paintPos, PaveRadius);
+                    Logger.LogWarning("Could not find visual model in SurtlingCore prefab");
                 }
             }
             else
             {
-                RPC_LevelOnly(paintPos, PaveRadius);
-            }
-
-            // Updated even if the server later drops the stamp on cooldown, so rejected requests
-            // are not retried.
-            _lastStampPos = pos;
-        }
-
-        /// <summary>
-        /// Counts only items accepted by StoneOnlyContainer.IsStoneItem across all stacks. A null
-        /// container or inventory counts as zero.
-        /// </summary>
-        private bool HasStones(int amount)
-        {
-            if (_container == null)
-            {
-                return false;
-            }
-
-            Inventory inventory = _container.GetInventory();
-            if (inventory == null)
-            {
-                return false;
-            }
-
-            List<ItemDrop.ItemData> allItems = inventory.GetAllItems();
-
-            // Only count valid stone blocks from castle blocks
-            List<ItemDrop.ItemData> stoneItems = allItems.Where(item =>
-            {
-                if (item.m_shared?.m_name == null) return false;
-                // Items with no shared data or name are never counted.
-                return StoneOnlyContainer.IsStoneItem(item.m_shared.m_name);
-            }).ToList();
-
-            int totalStones = stoneItems.Sum(item => item.m_stack);
-
-            return totalStones >= amount;
-        }
-
-        /// <summary>
-        /// All or nothing: returns false without removing anything if the total across stacks is
-        /// below amount.
-        /// </summary>
-        private bool TryConsumeStone(int amount)
-        {
-            if (_container == null)
-            {
-                Jotunn.Logger.LogWarning("PavingCart: No container for stone consumption");
-                return false;
-            }
-
-            Inventory inventory = _container.GetInventory();
-            if (inventory == null)
-            {
-                Jotunn.Logger.LogWarning("PavingCart: No inventory for stone consumption");
-                return false;
-            }
-
-            List<ItemDrop.ItemData> stoneItems = inventory.GetAllItems()
-                .Where(item =>
-                {
-                    if (item.m_shared?.m_name == null) return false;
-                    return StoneOnlyContainer.IsStoneItem(item.m_shared.m_name);
-                })
-                .ToList();
-
-            int totalAvailable = stoneItems.Sum(item => item.m_stack);
-            if (totalAvailable < amount)
-            {
-                return false;
-            }
-
-            // Remove valid blocks in deterministic order
-            int remainingToRemove = amount;
-            // Sorted by name so the same kinds of blocks are used up first on every peer.
-            var orderedBlocks = stoneItems.OrderBy(i => i.m_shared.m_name).ToList();
-            foreach (var block in orderedBlocks)
-            {
-                if (remainingToRemove <= 0) break;
-
-                int toRemove = Math.Min(remainingToRemove, block.m_stack);
-                // RemoveItem removes by name, which may take from other stacks with the same name.
-                // The per-stack min only caps the running count.
-                inventory.RemoveItem(block.m_shared.m_name, toRemove);
-                remainingToRemove -= toRemove;
-            }
-
-            // Raises the change event so the container UI and saved state see the removal.
-            _container.m_inventory.Changed();
-            return remainingToRemove == 0;
-        }
-        
-        /// <summary>
-        /// Despite the name, this is a sender: it routes a pave request to the server with the
-        /// leveling toggle attached. Target 0 addresses the server.
-        /// </summary>
-        void RPC_Pave(Vector3 worldPos, float radius)
-        {
-            if (_znv == null || !_znv.IsValid())
-            {
-                return;
-            }
-
-            var zdoid = _znv.GetZDO().m_uid;
-            bool levelingEnabled = _znv.GetZDO().GetBool(ZDOKeyLevelingEnabled, true);
-            if (ZRoutedRpc.instance != null)
-            {
-                // The handler must exist on the server under exactly this name and argument order.
-                ZRoutedRpc.instance.InvokeRoutedRPC(0, "PavingCart_DoPave", zdoid, worldPos, radius, levelingEnabled);
+                Logger.LogWarning("SurtlingCore prefab missing ItemDrop component");
             }
         }
-
-        /// <summary>
-        /// Server side: stamps paved road. The owner has already spent the stones before sending
-        /// the request.
-        /// </summary>
-        void ApplyPave(Vector3 center, float radius)
+        catch (Exception e)
         {
-            // Safety check: Only apply terrain operations on server
-            if (ZNet.instance == null || !ZNet.instance.IsServer())
-            {
-                Jotunn.Logger.LogWarning("ApplyPave called on client - ignoring");
-                return;
-            }
-                
-
-            // Use shared terrain operation with paved prefab
-            Server_TerrainOp(center, radius, "Paved");
-        }
-        
-        /// <summary>
-        /// Throttles all terrain edits from this cart. A request is dropped if it comes within 1 s
-        /// of the last one, or within 2 m of it once a position exists.
-        /// </summary>
-        private void Server_TerrainOp(Vector3 center, float radius, string paintName)
-        {
-            // Enhanced cooldown and distance checking
-            float currentTime = Time.time;
-            float timeSinceLastOp = currentTime - lastOperationTime;
-            float distanceFromLast = Vector3.Distance(center, lastOperationPosition);
-            
-            // Check both time and distance cooldowns
-            if (timeSinceLastOp < OPERATION_COOLDOWN)
-            {
-                return;
-            }
-            
-            if (distanceFromLast < MIN_DISTANCE && lastOperationPosition != Vector3.zero)
-            {
-                return;
-            }
-            
-            if (ZNet.instance == null || !ZNet.instance.IsServer())
-            {
-                return;
-            }
-            
-            // Recorded before spawning, so a failed spawn still uses up the cooldown.
-            lastOperationTime = currentTime;
-            lastOperationPosition = center;
-            
-            CreateTerrainPiece(center, radius, paintName);
-        }
-        
-        
-        private void CreateTerrainPiece(Vector3 center, float radius, string paintName)
-        {
-            // Spawn OUR TerrainOp-based road pieces, not Valheim's
-            string prefabName = "paved_road_v2"; // Default
-            // Unknown names fall through to paved. Matching ignores case, so "Dirt" from
-            // ApplyLevelOnly maps to mud_road_v2.
-            switch (paintName.ToLower())
-            {
-                case "dirt":
-                    prefabName = "mud_road_v2";
-                    break;
-                case "path":
-                    prefabName = "path_v2";
-                    break;
-                case "paved":
-                default:
-                    prefabName = "paved_road_v2";
-                    break;
-            }
-            
-            // These prefabs must already be registered with Jotunn. If one is missing, the stamp
-            // is skipped, but its cooldown and any stones are already spent.
-            GameObject roadPrefab = PrefabManager.Instance.GetPrefab(prefabName);
-            if (roadPrefab == null)
-            {
-                Jotunn.Logger.LogError($"Could not find prefab: {prefabName}");
-                return;
-            }
-            
-            GameObject terrainPiece = UnityEngine.Object.Instantiate(roadPrefab, center, Quaternion.identity);
-            if (terrainPiece == null)
-            {
-                Jotunn.Logger.LogError($"Failed to instantiate terrain piece: {prefabName}");
-                return;
-            }
-            
-            
-            TerrainOp terrainOp = terrainPiece.GetComponent<TerrainOp>();
-            if (terrainOp != null)
-            {
-                // Set the cart's desired radius
-                TerrainOp.Settings settings = terrainOp.m_settings;
-                bool levelingEnabled = IsLevelingEnabled();
-                settings.m_level = levelingEnabled;
-                settings.m_levelRadius = radius;
-                settings.m_smooth = levelingEnabled;
-                settings.m_smoothRadius = radius;
-                // Paint radius is changed only for prefabs that paint, so a non-painting prefab
-                // does not gain paint.
-                if (settings.m_paintRadius > 0) settings.m_paintRadius = radius;
-            }
-                        
-            // Clear the grass under the paved road (slightly larger scale)
-            float clutterRadius = radius * ClutterClearScale;
-            
-            // A null ClutterSystem, as on a dedicated server, skips grass clearing.
-            ClutterSystem.instance?.ResetGrass(center, clutterRadius);
-        }
-        
-        /// <summary>
-        /// Sends a level-only request to the server through the same routed path as RPC_Pave.
-        /// </summary>
-        void RPC_LevelOnly(Vector3 worldPos, float radius)
-        {
-            if (_znv == null || !_znv.IsValid())
-            {
-                return;
-            }
-
-            var zdoid = _znv.GetZDO().m_uid;
-            bool levelingEnabled = _znv.GetZDO().GetBool(ZDOKeyLevelingEnabled, true);
-            
-            if (ZRoutedRpc.instance != null)
-            {
-                ZRoutedRpc.instance.InvokeRoutedRPC(0, "PavingCart_DoLevelOnly", zdoid, worldPos, radius, levelingEnabled);
-            }
-        }
-
-        void ApplyLevelOnly(Vector3 center, float radius)
-        {
-            // Safety check: Only apply terrain operations on server
-            if (ZNet.instance == null || !ZNet.instance.IsServer())
-            {
-                Jotunn.Logger.LogWarning("ApplyLevelOnly called on client - ignoring");
-                return;
-            }
-                
-            // Use shared terrain operation with dirt prefab
-            Server_TerrainOp(center, radius, "Dirt");
+            Logger.LogWarning("Failed to add SurtlingCore visual: " + e.Message);
         }
     }
-    
-    // Runner for coroutines
-    public class PavingCartRunner : MonoBehaviour
+}
+
+// Ensure PavingCartPaver exists on server prefab AND spawned instances
+[HarmonyPatch(typeof(ZNetScene), "Awake")]
+public static class ZNetScene_Awake_Patch
+{
+    public static void Postfix(ZNetScene __instance)
     {
-        /// <summary>
-        /// One runner per process, kept across scene loads so coroutines outlive any single cart.
-        /// </summary>
-        private static PavingCartRunner _instance;
-        
-        public static void Ensure()
+        // This runs on both client and server
+        var pavingCartPrefab = __instance.GetPrefab("PavingCart");
+        if (pavingCartPrefab != null)
         {
-            if (_instance != null) return;
-            
-            var go = new GameObject("PavingCartRunner");
-            DontDestroyOnLoad(go);
-            _instance = go.AddComponent<PavingCartRunner>();
-        }
-        
-        /// <summary>
-        /// Returns null and never runs the routine if Ensure has not been called.
-        /// </summary>
-        public static Coroutine Run(IEnumerator routine)
-        {
-            if (_instance == null) return null;
-            return _instance.StartCoroutine(routine);
+            // Ensure components are there
+            EnsureServerComponents(pavingCartPrefab);
         }
     }
+
+    private static void EnsureServerComponents(GameObject prefab)
+    {
+        if (!prefab.GetComponent<PavingCartPaver>())
+        {
+            prefab.AddComponent<PavingCartPaver>();
+            Jotunn.Logger.LogInfo("[Server] Added PavingCartPaver component to prefab");
+        }
+    }
+}
+
+// Also patch ZNetView Awake to catch spawned instances
+[HarmonyPatch(typeof(ZNetView), "Awake")]
+public static class ZNetView_Awake_Patch
+{
+    public static void Postfix(ZNetView __instance)
+    {
+        // Check if this is a spawned PavingCart instance
+        if (__instance.name.StartsWith("PavingCart"))
+        {
+            // Ensure it has the component (in case prefab wasn't updated)
+            if (!__instance.GetComponent<PavingCartPaver>())
+            {
+                __instance.gameObject.AddComponent<PavingCartPaver>();
+                Jotunn.Logger.LogInfo($"[Server] Added PavingCartPaver to spawned cart instance. IsServer={ZNet.instance?.IsServer()}");
+            }
+        }
+    }
+}
 }
