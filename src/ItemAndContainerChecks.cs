@@ -59,10 +59,10 @@ public static class Container_GetHoverText_Patch
             return true;
 
         // Find our custom paver and ask it for the hover text
-        var pauser = __instance.GetComponentInParent<PavingCartPaver>();
-        if (!pauser)
+        var paver = __instance.GetComponentInParent<PavingCartPaver>();
+        if (!paver)
             return true;
-        __result = pauser.GetHoverText();
+        __result = paver.GetHoverText();
         return false; // suppress vanilla Container hover
     }
 }

@@ -260,8 +260,6 @@ namespace TelneTor
                 return;
             }
             
-            var zdoid = _znv.GetZDO().m_uid;
-            
             _znv.Register<bool>("RPC_PavingCart_SetEnabled", RPC_SetEnabled);
             _znv.Register<bool>("RPC_PavingCart_SetLevelingEnabled", RPC_SetLevelingEnabled);
             
@@ -457,16 +455,16 @@ namespace TelneTor
             {
                 if (TryConsumeStone(StonesPerStamp))
                 {
-                    RPC_Pave(paintPos, PaveRadius);
+                    SendPave(paintPos, PaveRadius);
                 }
                 else
                 {
-                    RPC_LevelOnly(paintPos, PaveRadius);
+                    SendLevelOnly(paintPos, PaveRadius);
                 }
             }
             else
             {
-                RPC_LevelOnly(paintPos, PaveRadius);
+                SendLevelOnly(paintPos, PaveRadius);
             }
 
             // Updated even if the server later drops the stamp on cooldown, so rejected requests
@@ -493,7 +491,7 @@ namespace TelneTor
 
             List<ItemDrop.ItemData> allItems = inventory.GetAllItems();
 
-            // Only count valid stone blocks from castle blocks
+            // Only count valid stone items
             List<ItemDrop.ItemData> stoneItems = allItems.Where(item =>
             {
                 if (item.m_shared?.m_name == null) return false;
@@ -539,18 +537,18 @@ namespace TelneTor
                 return false;
             }
 
-            // Remove valid blocks in deterministic order
+            // Remove stone in deterministic order
             int remainingToRemove = amount;
-            // Sorted by name so the same kinds of blocks are used up first on every peer.
-            var orderedBlocks = stoneItems.OrderBy(i => i.m_shared.m_name).ToList();
-            foreach (var block in orderedBlocks)
+            // Sorted by name so the same kinds of stone are used up first on every peer.
+            var orderedStones = stoneItems.OrderBy(i => i.m_shared.m_name).ToList();
+            foreach (var stone in orderedStones)
             {
                 if (remainingToRemove <= 0) break;
 
-                int toRemove = Math.Min(remainingToRemove, block.m_stack);
+                int toRemove = Math.Min(remainingToRemove, stone.m_stack);
                 // RemoveItem removes by name, which may take from other stacks with the same name.
                 // The per-stack min only caps the running count.
-                inventory.RemoveItem(block.m_shared.m_name, toRemove);
+                inventory.RemoveItem(stone.m_shared.m_name, toRemove);
                 remainingToRemove -= toRemove;
             }
 
@@ -560,10 +558,10 @@ namespace TelneTor
         }
         
         /// <summary>
-        /// Despite the name, this is a sender: it routes a pave request to the server with the
-        /// leveling toggle attached. Target 0 addresses the server.
+        /// Routes a pave request to the server with the leveling toggle attached. Target 0
+        /// addresses the server.
         /// </summary>
-        void RPC_Pave(Vector3 worldPos, float radius)
+        void SendPave(Vector3 worldPos, float radius)
         {
             if (_znv == null || !_znv.IsValid())
             {
@@ -692,9 +690,9 @@ namespace TelneTor
         }
         
         /// <summary>
-        /// Sends a level-only request to the server through the same routed path as RPC_Pave.
+        /// Sends a level-only request to the server through the same routed path as SendPave.
         /// </summary>
-        void RPC_LevelOnly(Vector3 worldPos, float radius)
+        void SendLevelOnly(Vector3 worldPos, float radius)
         {
             if (_znv == null || !_znv.IsValid())
             {

@@ -411,8 +411,8 @@ public class TelneTor : BaseUnityPlugin {
         try
         {
             // Get the SurtlingCore prefab
-            GameObject coreExtractPrefab = PrefabManager.Instance.GetPrefab("SurtlingCore");
-            if (coreExtractPrefab == null)
+            GameObject surtlingCorePrefab = PrefabManager.Instance.GetPrefab("SurtlingCore");
+            if (surtlingCorePrefab == null)
             {
                 Logger.LogWarning("SurtlingCore prefab not found - skipping visual");
                 return;
@@ -430,10 +430,10 @@ public class TelneTor : BaseUnityPlugin {
 
             // For items, we need to find the model which is in a specific child
             Transform modelTransform = null;
-            if (coreExtractPrefab.GetComponent<ItemDrop>() != null)
+            if (surtlingCorePrefab.GetComponent<ItemDrop>() != null)
             {
                 // Look for the model in the hierarchy
-                foreach (Transform child in coreExtractPrefab.transform)
+                foreach (Transform child in surtlingCorePrefab.transform)
                 {
                     if (child.name.ToLower().Contains("attach") ||
                         child.GetComponentInChildren<MeshRenderer>() != null ||
@@ -447,10 +447,10 @@ public class TelneTor : BaseUnityPlugin {
                 if (modelTransform == null)
                 {
                     // As a fallback, check children
-                    if (coreExtractPrefab.transform.childCount > 0)
+                    if (surtlingCorePrefab.transform.childCount > 0)
                     {
                         // Just use the first child as a fallback
-                        modelTransform = coreExtractPrefab.transform.GetChild(0);
+                        modelTransform = surtlingCorePrefab.transform.GetChild(0);
                     }
                 }
 
